@@ -3,18 +3,20 @@ using StreamCam.Services.Licensing;
 using StreamCam.Services.Localization;
 
 namespace StreamCam {
-    internal static class Program {
-        [STAThread]
-        static void Main() {
+    internal static partial class Program {
+        /// <summary>
+        /// The desktop start, taken when no command-line switch is given.
+        /// </summary>
+        static void StartDesktop() {
             // When the self-test variable is exactly "1", the program prints the generated key's
             // length, or "unsupported", and exits before any window, licence or single-instance
             // check.
             if (Environment.GetEnvironmentVariable("CHATGPTCODEX_STREAMCAM_SELF_TEST") == "1") {
-                Console.WriteLine(PlatformHost.SupportsWindowsFeatures ? LicenseGenerator.GenerateKey(LicenseGenerator.CreateMachineCode()).Length.ToString() : "unsupported");
+                Console.WriteLine(PlatformHost.SupportsWindowsFeatures ? AppLicenseManager.GenerateActivationKey(AppLicenseManager.GetMachineCode()).Length.ToString() : "unsupported");
                 return;
             }
 
-            if (OperatingSystem.IsWindows()) {
+            if (PlatformHost.SupportsWindowsFeatures) {
                 // A running instance was found, so this process exits without a window.
                 if (SingleInstanceApplication.TryActivateExisting()) {
                     return;
@@ -29,7 +31,7 @@ namespace StreamCam {
                 AppLicenseManager licenseManager = new AppLicenseManager();
                 // The dialog is shown only when neither a licence nor the trial allows use;
                 // otherwise start-up goes straight to the instance lock.
-                if (!licenseManager.IsLicensedOrTrial()) {
+                if (!licenseManager.GetStatus().CanUseApplication) {
                     using LicenseDialog license = new LicenseDialog(licenseManager, text);
                     // Any result other than OK, including closing the window, ends start-up.
                     if (license.ShowDialog() != DialogResult.OK) {

@@ -10,7 +10,7 @@ using System.Windows.Forms;
 
 namespace StreamCam;
 
-internal static class Program
+internal static partial class Program
 {
     [STAThread]
     static void Main(string[] args)
@@ -71,8 +71,7 @@ internal static class Program
         }
         else
         {
-            ApplicationConfiguration.Initialize();
-            Application.Run(new MainForm());
+            StartDesktop();
         }
     }
 

@@ -360,7 +360,7 @@ public sealed class AppLicenseManager
     /// Hash of machine name, Windows MachineGuid and user name, cut to 16 hex characters in four
     /// groups of four. A different user on the same PC gets a different code.
     /// </summary>
-    private static string GetMachineCode()
+    internal static string GetMachineCode()
     {
         var raw = $"{Environment.MachineName}|{GetWindowsMachineGuid()}|{Environment.UserName}";
         var hash = SHA256.HashData(Encoding.UTF8.GetBytes(raw));

@@ -47,7 +47,7 @@ public static class LicenseEnforcer
 
 public static class TrialExpiredNotifier
 {
-    private const string ContactPhone = "00000000000000";
+    internal const string ContactPhone = "00000000000000";
     private const string PurchaseUrl = "https://store.example/buy";
 
     /// <summary>
