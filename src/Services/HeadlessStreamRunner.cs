@@ -63,6 +63,10 @@ public sealed class HeadlessStreamRunner : IDisposable
         var height = (settings.Resolution.IsNative ? display.Bounds.Height : settings.Resolution.Height!.Value) & ~1;
         Log($"Streaming {display} as {width}x{height}, {settings.Fps} fps, {settings.BitrateKbps} kbps.");
 
+        // ONVIF is up before the RTSP port answers, which callers take as the sign of a running stream.
+        var rtspUrl = $"rtsp://{LocalNetwork.GetBestLocalIPv4Address()}:{settings.RtspPort}/{settings.RtspPath}";
+        _onvif = new OnvifServer(rtspUrl, width, height, settings, Log);
+        _onvif.Start();
         _rtsp = new RtspServer(settings.RtspPort, settings.RtspPath);
         try
         {
@@ -115,10 +119,7 @@ public sealed class HeadlessStreamRunner : IDisposable
 
         Thread.Sleep(100);
         _rtsp.Start(CreateSdp(File.ReadAllLines(sdpPath)));
-        var rtspUrl = $"rtsp://{LocalNetwork.GetBestLocalIPv4Address()}:{settings.RtspPort}/{settings.RtspPath}";
         Log("RTSP stream ready at " + rtspUrl);
-        _onvif = new OnvifServer(rtspUrl, width, height, settings, Log);
-        _onvif.Start();
 
         while (!_stop.Wait(500))
         {
