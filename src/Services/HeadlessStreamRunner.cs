@@ -110,13 +110,19 @@ public sealed class HeadlessStreamRunner : IDisposable
         // ffmpeg writes the stream description once it encodes; clients are answered from then on.
         while (!File.Exists(sdpPath) || new FileInfo(sdpPath).Length == 0)
         {
-            if (_encoder.HasExited || _stop.Wait(100))
+            if (_stop.Wait(100))
+            {
+                return 0;
+            }
+
+            if (_encoder.HasExited)
             {
                 Log("ffmpeg ended before the stream started.");
-                return _stop.IsSet ? 0 : 1;
+                return 1;
             }
         }
 
+        // Gives ffmpeg the moment it needs to finish writing the file.
         Thread.Sleep(100);
         _rtsp.Start(CreateSdp(File.ReadAllLines(sdpPath)));
         Log("RTSP stream ready at " + rtspUrl);

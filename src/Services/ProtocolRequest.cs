@@ -7,10 +7,12 @@ namespace StreamCam.Services;
 /// </summary>
 public sealed class ProtocolRequest
 {
+    private readonly Dictionary<string, string> _headers;
+
     private ProtocolRequest(string[] requestLine, Dictionary<string, string> headers, string body)
     {
         RequestLine = requestLine;
-        Headers = headers;
+        _headers = headers;
         Body = body;
     }
 
@@ -20,8 +22,6 @@ public sealed class ProtocolRequest
 
     public string Target => RequestLine.Length > 1 ? RequestLine[1] : string.Empty;
 
-    public Dictionary<string, string> Headers { get; }
-
     public string Body { get; }
 
     /// <summary>
@@ -29,7 +29,7 @@ public sealed class ProtocolRequest
     /// </summary>
     public bool IsValid(string protocol) => RequestLine.Length == 3 && RequestLine[2].StartsWith(protocol + "/", StringComparison.Ordinal);
 
-    public string Header(string name) => Headers.TryGetValue(name, out var value) ? value : string.Empty;
+    public string Header(string name) => _headers.TryGetValue(name, out var value) ? value : string.Empty;
 
     /// <summary>
     /// Null at the end of the stream. RTP packets interleaved before a request ('$', channel,
