@@ -147,16 +147,15 @@ public sealed class HeadlessStreamRunner : IDisposable
     {
         var clock = Stopwatch.StartNew();
         long written = 0;
+        var pixels = new byte[display.Bounds.Width * display.Bounds.Height * 4];
         try
         {
             var input = _encoder!.StandardInput.BaseStream;
             while (!_stop.IsSet)
             {
-                byte[] pixels;
                 using (var frame = _capture.CaptureFrame(display, display.Bounds.Width))
                 {
                     var data = frame.LockBits(new Rectangle(Point.Empty, frame.Size), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-                    pixels = new byte[frame.Width * frame.Height * 4];
                     Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
                     frame.UnlockBits(data);
                 }

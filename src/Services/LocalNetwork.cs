@@ -22,4 +22,20 @@ public static class LocalNetwork
             select unicast.Address.ToString();
         return candidates.FirstOrDefault() ?? "127.0.0.1";
     }
+
+    /// <summary>
+    /// Whether something on this machine accepts a TCP connection on the port within a second.
+    /// </summary>
+    public static bool IsLoopbackPortOpen(int port)
+    {
+        using var client = new TcpClient();
+        try
+        {
+            return client.ConnectAsync(IPAddress.Loopback, port).Wait(1000);
+        }
+        catch (AggregateException)
+        {
+            return false;
+        }
+    }
 }

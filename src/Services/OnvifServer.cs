@@ -48,7 +48,7 @@ public sealed class OnvifServer : IDisposable
         try
         {
             _http.Start();
-            new Thread(AcceptRequests) { IsBackground = true }.Start();
+            new Thread(() => RtspServer.ServeEach(_http, Serve)) { IsBackground = true }.Start();
             _log("ONVIF device service at " + _deviceUrl);
         }
         catch (SocketException ex)
@@ -82,22 +82,6 @@ public sealed class OnvifServer : IDisposable
     {
         _http.Stop();
         _discovery.Close();
-    }
-
-    private void AcceptRequests()
-    {
-        try
-        {
-            while (true)
-            {
-                var connection = _http.AcceptTcpClient();
-                new Thread(() => Serve(connection)) { IsBackground = true }.Start();
-            }
-        }
-        catch (Exception ex) when (ex is SocketException or ObjectDisposedException or InvalidOperationException)
-        {
-            // Stopped.
-        }
     }
 
     private void Serve(TcpClient connection)

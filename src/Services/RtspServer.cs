@@ -37,7 +37,7 @@ public sealed class RtspServer : IDisposable
     public void Start(string sdp)
     {
         _sdp = sdp;
-        new Thread(AcceptClients) { IsBackground = true }.Start();
+        new Thread(() => ServeEach(_listener, connection => Serve(new Client(connection)))) { IsBackground = true }.Start();
         new Thread(RelayPackets) { IsBackground = true }.Start();
     }
 
@@ -52,14 +52,17 @@ public sealed class RtspServer : IDisposable
         }
     }
 
-    private void AcceptClients()
+    /// <summary>
+    /// Serves each accepted connection on its own thread until the listener stops.
+    /// </summary>
+    internal static void ServeEach(TcpListener listener, Action<TcpClient> serve)
     {
         try
         {
             while (true)
             {
-                var connection = _listener.AcceptTcpClient();
-                new Thread(() => Serve(new Client(connection))) { IsBackground = true }.Start();
+                var connection = listener.AcceptTcpClient();
+                new Thread(() => serve(connection)) { IsBackground = true }.Start();
             }
         }
         catch (Exception ex) when (ex is SocketException or ObjectDisposedException or InvalidOperationException)

@@ -11,18 +11,7 @@ public static class SingleInstanceApplication
 {
     private const int InstancePort = 48554;
 
-    public static bool TryActivateExisting()
-    {
-        using var client = new TcpClient();
-        try
-        {
-            return client.ConnectAsync(IPAddress.Loopback, InstancePort).Wait(1000);
-        }
-        catch (AggregateException)
-        {
-            return false;
-        }
-    }
+    public static bool TryActivateExisting() => LocalNetwork.IsLoopbackPortOpen(InstancePort);
 
     /// <summary>
     /// Null when another process already holds the instance port.

@@ -1,7 +1,5 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 
 namespace StreamCam.Services.WindowsService;
 
@@ -51,18 +49,7 @@ public sealed class BackgroundStreamController
         File.Delete(AppPaths.HeadlessPidPath);
     }
 
-    public bool IsRtspReachable(int port)
-    {
-        using var client = new TcpClient();
-        try
-        {
-            return client.ConnectAsync(IPAddress.Loopback, port).Wait(1000);
-        }
-        catch (AggregateException)
-        {
-            return false;
-        }
-    }
+    public bool IsRtspReachable(int port) => LocalNetwork.IsLoopbackPortOpen(port);
 
     /// <summary>
     /// Opens VLC with the URL when it is installed; otherwise only checks that the URL's port
