@@ -130,19 +130,29 @@ bool IsStreamRunning(){ int port=_currentSettings?.RtspPort??8554; return IsServ
 void WaitForRtspListener(int port, TimeSpan timeout)
 {
     var deadline = DateTime.UtcNow.Add(timeout);
-    while (DateTime.UtcNow < deadline)
+    // The form takes no input while DoEvents pumps, so a click on Start or Settings, or closing the
+    // form, cannot run in the middle of this start.
+    Enabled = false;
+    try
     {
-        if (_serviceController.IsRtspReachable(port))
+        while (DateTime.UtcNow < deadline)
         {
-            AppendLog($"RTSP listener is ready on 127.0.0.1:{port}.");
-            return;
-        }
+            if (_serviceController.IsRtspReachable(port))
+            {
+                AppendLog($"RTSP listener is ready on 127.0.0.1:{port}.");
+                return;
+            }
 
-        // DoEvents keeps the form painting and responsive during the blocking wait. At 250 ms per
-        // poll, the 15-second timeout used by StartStreaming allows about 60 reachability checks
-        // before giving up.
-        Application.DoEvents();
-        System.Threading.Thread.Sleep(250);
+            // DoEvents keeps the form painting during the blocking wait. At 250 ms per poll, the
+            // 15-second timeout used by StartStreaming allows about 60 reachability checks before
+            // giving up.
+            Application.DoEvents();
+            System.Threading.Thread.Sleep(250);
+        }
+    }
+    finally
+    {
+        Enabled = true;
     }
 
     AppendServiceLogTail();

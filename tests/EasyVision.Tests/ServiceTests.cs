@@ -40,8 +40,22 @@ public class ServiceTests : IDisposable
         Assert.False(_service.IsRunning());
         Assert.True(Pump(() => !_controller.IsRtspReachable(8658), 5000));
 
-        Click(form, "Start");
+        // Clicks on Start and Settings while the start waits for the port run nothing.
+        var starts = 0;
+        Field<Button>(form, "_startButton").Click += (_, _) => starts++;
+        using var impatient = new System.Windows.Forms.Timer { Interval = 100 };
+        impatient.Tick += (_, _) =>
+        {
+            impatient.Stop();
+            Click(form, "Start");
+            Click(form, "⚙ Settings");
+        };
+        impatient.Start();
+        var dialogs = AnswerModals(() => Click(form, "Start"), dialog => dialog.Close());
         Assert.Equal("Running", status.Text);
+        Assert.False(impatient.Enabled);
+        Assert.Equal(1, starts);
+        Assert.Empty(dialogs);
     }
 
     [Fact]
