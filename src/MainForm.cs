@@ -1,15 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
-using System.Text.Json;
 using System.Windows.Forms;
-using System.ServiceProcess;
-using Microsoft.Win32;
 using StreamCam.Models;
 using StreamCam.Services;
 using StreamCam.Services.Licensing;

@@ -1,10 +1,4 @@
 using System.Drawing;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using Microsoft.Win32;
-using System.Runtime.CompilerServices;
 using System.ServiceProcess;
 using System.Windows.Forms;
 
