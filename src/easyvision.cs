@@ -353,9 +353,9 @@ public sealed class SettingsForm : Form
         // port 8000 and WS-Discovery on UDP 3702.
         var rtsp = $"rtsp://{_localIp}:{(int)_portInput.Value}/live";
         _onvifStatusValue.Text = _serviceRunning ? _text["Running"] : _text["Stopped"];
-        _onvifDeviceUrlValue.Text = _serviceRunning ? "http://" + _localIp + ":8000/onvif/device_service" : string.Empty;
-        _onvifDiscoveryValue.Text = _serviceRunning ? "UDP 3702" : string.Empty;
-        _onvifHttpPortValue.Text = _serviceRunning ? "8000" : string.Empty;
+        _onvifDeviceUrlValue.Text = _serviceRunning ? "http://" + _localIp + ":" + Services.OnvifServer.HttpPort + "/onvif/device_service" : string.Empty;
+        _onvifDiscoveryValue.Text = _serviceRunning ? "UDP " + Services.OnvifServer.DiscoveryPort : string.Empty;
+        _onvifHttpPortValue.Text = _serviceRunning ? Services.OnvifServer.HttpPort.ToString() : string.Empty;
         _onvifRtspUrlValue.Text = _serviceRunning ? rtsp : string.Empty;
     }
 
