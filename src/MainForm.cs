@@ -178,7 +178,7 @@ void UpdateServiceSummary(bool running){_serviceValue.Text=running?_text["Runnin
 /// least 480. If that fails, a message is shown instead, but continuous preview is started either
 /// way.
 /// </summary>
-void StartPreviewForCurrentDisplay(){ var d=_currentSettings?.Display; if(d==null){ShowPreviewMessage(_text["NoScreen"]);return;} try{UpdatePreview(_screenCapture.CaptureFrame(d,Math.Max(480,_previewBox.Width)));}catch(Exception ex){ShowPreviewMessage(_text["PreviewUnavailable"]+"\r\n"+ex.Message);} _screenCapture.StartPreview(d);AppendLog($"Preview started for {d}."); }
+void StartPreviewForCurrentDisplay(){ var display=_currentSettings?.Display; if(display==null){ShowPreviewMessage(_text["NoScreen"]);return;} try{UpdatePreview(_screenCapture.CaptureFrame(display,Math.Max(480,_previewBox.Width)));}catch(Exception ex){ShowPreviewMessage(_text["PreviewUnavailable"]+"\r\n"+ex.Message);} _screenCapture.StartPreview(display);AppendLog($"Preview started for {display}."); }
 /// <summary>
 /// Frames may arrive from the capture thread, so the update is re-posted to the UI thread. Once the
 /// form is disposed, incoming bitmaps are disposed here, because nothing else will take ownership
