@@ -148,7 +148,7 @@ void WaitForRtspListener(int port, TimeSpan timeout)
     }
 
     AppendServiceLogTail();
-    throw new System.TimeoutException($"Windows Service started, but the RTSP listener did not become ready on 127.0.0.1:{port}.");
+    throw new TimeoutException($"Windows Service started, but the RTSP listener did not become ready on 127.0.0.1:{port}.");
 }
 StreamSettings ReadSettings(){ if(_currentSettings==null)throw new InvalidOperationException(_text["NoScreen"]);return _currentSettings; }
 void LoadSavedServiceSettings()
